@@ -35,7 +35,7 @@ namespace OrbiterOMPInstaller
                     else pos.Add(args[i]);
                 }
                 e.Dir = Path.GetFullPath(args[1]);
-                e.Server = Engine.NormalizeServer(pos.Count > 0 ? pos[0] : "http://game-server.example");
+                e.Server = Engine.NormalizeServer(pos.Count > 0 ? pos[0] : Engine.DefaultServer);
                 string log = Path.Combine(e.Dir, "OMP-Installer");
                 // Created before Run so logging works from the first message.
                 Directory.CreateDirectory(log);
