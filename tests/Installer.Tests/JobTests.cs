@@ -9,6 +9,46 @@ namespace Installer.Tests
 {
     public class JobTests
     {
+        static string LogOf(string dir)
+        {
+            try { return File.ReadAllText(Path.Combine(dir, "OMP-Installer", "install.log")); }
+            catch (IOException) { return ""; }
+        }
+
+        [Fact]
+        public void MainWindowInstallRefusesTheUnsignedList()
+        {
+            Help.StartServer();
+            string dir = Help.Temp();
+            int rc = -1;
+            var program = Help.Start(c => rc = c, "/dir", dir, "/server", "127.0.0.1", "/update");
+            // the check on load fails, then /update starts Install / Update, and Run fails at the signature
+            Help.WaitFor(() => LogOf(dir).Contains("security check (signature)"), "Run's result in install.log");
+            string log = LogOf(dir);
+            Assert.Contains("Server: http://127.0.0.1", log);
+            Assert.True(log.IndexOf("Server: ") < log.IndexOf("security check (signature)"));
+            Assert.False(File.Exists(Path.Combine(dir, "OMP-Installer", "installed.txt")));
+            Assert.False(File.Exists(Path.Combine(dir, "Config", "Earth.cfg")));
+            Form window = Application.OpenForms[0];
+            window.BeginInvoke((MethodInvoker)window.Close);
+            Assert.True(program.Join(30000));
+            Assert.Equal(0, rc);
+        }
+
+        [Fact]
+        public void SilentInstallFailsWithTwoOnARefusedOrUnreachableServer()
+        {
+            Help.StartServer();
+            string dir = Help.Temp();
+            Assert.Equal(2, Help.Main("/auto", dir, "127.0.0.1", "/addons:all"));
+            string[] lines = LogOf(dir).TrimEnd().Split('\n');
+            Assert.Contains("FAILED: The file list from the server failed the security check (signature)", lines[lines.Length - 1]);
+            Assert.False(File.Exists(Path.Combine(dir, "OMP-Installer", "installed.txt")));
+            dir = Help.Temp();
+            Assert.Equal(2, Help.Main("/auto", dir, "127.0.0.1:1"));
+            Assert.Contains("Cannot reach", LogOf(dir));
+        }
+
         [Fact]
         public void UninstallRemovesTheInstallersFilesAndEntry()
         {
@@ -25,6 +65,13 @@ namespace Installer.Tests
             Assert.False(Directory.Exists(meta));
             Assert.True(File.Exists(Path.Combine(dir, "mine.txt")));
             Assert.Null(Registry.CurrentUser.OpenSubKey(Engine.UninstallKey(dir)));
+
+            // no installation here: nothing is done, and a stale Apps entry is cleared all the same
+            string empty = Help.Temp();
+            Registry.CurrentUser.CreateSubKey(Engine.UninstallKey(empty)).Dispose();
+            using (Help.Answer(DialogResult.OK)) rc = Help.Main("/uninstall", empty);
+            Assert.Equal(1, rc);
+            Assert.Null(Registry.CurrentUser.OpenSubKey(Engine.UninstallKey(empty)));
         }
     }
 }
