@@ -91,9 +91,10 @@ namespace OrbiterOMPInstaller
             // Version ids end in <yyyyMMdd-HHmm>; surface the date, not the raw string.
             DateTime d;
             int dash = v.LastIndexOf('-');
-            // dash > 8 keeps the start index at 1 or more; the eight characters before the last
-            // dash plus everything after must match exactly, so trailing text fails.
-            if (dash > 8 && DateTime.TryParseExact(v.Substring(dash - 8), "yyyyMMdd-HHmm",
+            // dash >= 8 keeps the start index at 0 or more, so an id that is only the stamp counts too;
+            // the eight characters before the last dash plus everything after must match exactly,
+            // so trailing text fails.
+            if (dash >= 8 && DateTime.TryParseExact(v.Substring(dash - 8), "yyyyMMdd-HHmm",
                 CultureInfo.InvariantCulture, DateTimeStyles.None, out d))
                 return d.ToString("d MMM yyyy, HH:mm", CultureInfo.InvariantCulture);
             // Ids not ending in that pattern are shown unchanged.
