@@ -57,6 +57,25 @@ namespace Installer.Tests
         }
 
         [Fact]
+        public void SettingsArePatchedFromTheServersOriginal()
+        {
+            Help.StartServer();
+            Manifest m = Help.StandIn();
+            Engine e = new Engine { Server = Help.Server, Dir = Help.Temp() };
+            Entry cfg = m.Files.First(f => f.Path == "Config\\Earth.cfg");
+            Type known = typeof(Engine).GetNestedType("Known", System.Reflection.BindingFlags.NonPublic);
+            var state = (System.Collections.IDictionary)Activator.CreateInstance(typeof(Dictionary<,>).MakeGenericType(typeof(string), known));
+            Directory.CreateDirectory(Path.Combine(e.Dir, "Config"));
+            File.WriteAllText(Path.Combine(e.Dir, "Config\\Earth.cfg"), "edited by hand");
+            Help.Call(e, "ApplyPatches", cfg, m.Patches, state);
+            Assert.Equal("; Stand-in settings file (sample data)\r\nName = Earth\r\nTextureLevel = 12   ; set by the installer: Earth in high resolution\r\n",
+                File.ReadAllText(Path.Combine(e.Dir, "Config\\Earth.cfg")));
+            Assert.True(state.Contains(cfg.Path));
+            cfg.Sha = new string('0', 64);
+            Assert.Contains("failed the SHA-256 check", Assert.Throws<IOException>(() => Help.Call(e, "ApplyPatches", cfg, m.Patches, state)).Message);
+        }
+
+        [Fact]
         public void DownloadOneResumesChecksAndPauses()
         {
             Entry big = Big();
