@@ -187,16 +187,20 @@ namespace OrbiterOMPInstaller
                 try { job(); }
                 catch (OperationCanceledException) { err = engine.Declined ? "Nothing was downloaded." : "Cancelled."; }
                 catch (Exception ex) { err = ex.Message; }
-                BeginInvoke((MethodInvoker)delegate
+                try
                 {
-                    busy = false;
-                    Engine.Paused = false;
-                    pauseBtn.Text = "Pause";
-                    Buttons();
-                    bar.Value = 0;
-                    if (err != null) Log(err);
-                    done(err);
-                });
+                    BeginInvoke((MethodInvoker)delegate
+                    {
+                        busy = false;
+                        Engine.Paused = false;
+                        pauseBtn.Text = "Pause";
+                        Buttons();
+                        bar.Value = 0;
+                        if (err != null) Log(err);
+                        done(err);
+                    });
+                }
+                catch (InvalidOperationException) { }   // the window was closed meanwhile
             });
             t.IsBackground = true; t.Start();
         }
@@ -258,12 +262,10 @@ namespace OrbiterOMPInstaller
             bool shortcut = shortcutBox.Checked, ok = false;
             Work(delegate { ok = engine.Run(shortcut); }, delegate (string err)
             {
+                ShowInstalled();
                 if (engine.SummaryText != null) summaryBox.Text = engine.SummaryText;
                 statusLabel.Text = err ?? (ok ? "Done." : "Some files could not be downloaded: click Install / Update again to finish.");
                 if (engine.NewerInstallerUrl != null) { newerInstaller = true; Buttons(); }
-                string summary = summaryBox.Text;
-                ShowInstalled();
-                summaryBox.Text = summary;
             });
         }
 
