@@ -22,9 +22,7 @@ namespace Installer.Tests
             {
                 data = new byte[131072];
                 new Random(7).NextBytes(data);
-                string dir = Path.Combine(Help.Root, "stubs", "data", "files", "Scratch");
-                Directory.CreateDirectory(dir);
-                File.WriteAllBytes(Path.Combine(dir, "big.bin"), data);
+                Help.Put(Path.Combine(Help.Root, "stubs", "data", "files"), "Scratch\\big.bin", data);
             }
             using (SHA256 sha = SHA256.Create())
                 // fetched from Src; a Path without a folder keeps the part's name free of '\\', which Linux doesn't take as a separator
@@ -65,8 +63,7 @@ namespace Installer.Tests
             Entry cfg = m.Files.First(f => f.Path == "Config\\Earth.cfg");
             Type known = typeof(Engine).GetNestedType("Known", System.Reflection.BindingFlags.NonPublic);
             var state = (System.Collections.IDictionary)Activator.CreateInstance(typeof(Dictionary<,>).MakeGenericType(typeof(string), known));
-            Directory.CreateDirectory(Path.Combine(e.Dir, "Config"));
-            File.WriteAllText(Path.Combine(e.Dir, "Config\\Earth.cfg"), "edited by hand");
+            Help.Put(e.Dir, "Config\\Earth.cfg", System.Text.Encoding.ASCII.GetBytes("edited by hand"));
             Help.Call(e, "ApplyPatches", cfg, m.Patches, state);
             Assert.Equal("; Stand-in settings file (sample data)\r\nName = Earth\r\nTextureLevel = 12   ; set by the installer: Earth in high resolution\r\n",
                 File.ReadAllText(Path.Combine(e.Dir, "Config\\Earth.cfg")));

@@ -43,6 +43,14 @@ namespace Installer.Tests
             return d;
         }
 
+        // writes a file below dir, making its folders
+        public static void Put(string dir, string rel, byte[] bytes)
+        {
+            string full = Path.Combine(dir, rel);
+            Directory.CreateDirectory(Path.GetDirectoryName(full));
+            File.WriteAllBytes(full, bytes);
+        }
+
         public static object Call(object target, string name, params object[] args)
         {
             Type t = target as Type ?? target.GetType();

@@ -12,13 +12,6 @@ namespace Installer.Tests
     {
         static string Hi { get { return Path.Combine(Help.Root, "stubs", "data", "files", "Textures", "Earth", "Surf.dds"); } }
 
-        static void Put(string dir, string rel, byte[] bytes)
-        {
-            string full = Path.Combine(dir, rel);
-            Directory.CreateDirectory(Path.GetDirectoryName(full));
-            File.WriteAllBytes(full, bytes);
-        }
-
         [Fact]
         public void AddonChoiceComesFromTheSpecTheSavedFileOrTheDisk()
         {
@@ -41,18 +34,18 @@ namespace Installer.Tests
             Assert.False(e.LoadChoice(m)["hires"]);
             Assert.True(e.LoadChoice(m)["sounds"]);
             // the low-resolution copy in the add-on's place is not the add-on
-            Put(e.Dir, "Textures\\Earth\\Surf.dds", new byte[46]);
+            Help.Put(e.Dir, "Textures\\Earth\\Surf.dds", new byte[46]);
             Assert.Equal(0, e.AddonBytesPresent(m, hires, out complete));
             Assert.False(complete);
-            Put(e.Dir, "Textures\\Earth\\Surf.dds", new byte[100]);
+            Help.Put(e.Dir, "Textures\\Earth\\Surf.dds", new byte[100]);
             Assert.Equal(100, e.AddonBytesPresent(m, hires, out complete));
             Assert.False(complete);
-            Put(e.Dir, "Textures\\Earth\\Surf.dds", File.ReadAllBytes(Hi));
+            Help.Put(e.Dir, "Textures\\Earth\\Surf.dds", File.ReadAllBytes(Hi));
             Assert.Equal(1880, e.AddonBytesPresent(m, hires, out complete));
             Assert.True(complete);
             Assert.True(e.LoadChoice(m)["hires"]);
             // the saved choice comes first
-            Put(e.Dir, "OMP-Installer\\addons.txt", System.Text.Encoding.ASCII.GetBytes("# saved\r\nhires=0\r\nsounds = 0\r\n"));
+            Help.Put(e.Dir, "OMP-Installer\\addons.txt", System.Text.Encoding.ASCII.GetBytes("# saved\r\nhires=0\r\nsounds = 0\r\n"));
             Assert.Equal(new[] { false, false }, e.LoadChoice(m).Values.ToArray());
         }
 
@@ -61,12 +54,12 @@ namespace Installer.Tests
         {
             Manifest m = Help.StandIn();
             Engine e = new Engine { Dir = Help.Temp() };
-            Put(e.Dir, "Sound\\Extra\\Hello.txt", new byte[59]);
-            Put(e.Dir, "Sound\\Extra\\mine.txt", new byte[3]);
+            Help.Put(e.Dir, "Sound\\Extra\\Hello.txt", new byte[59]);
+            Help.Put(e.Dir, "Sound\\Extra\\mine.txt", new byte[3]);
             Assert.Equal(59L, Help.Call(e, "RemoveAddon", m, m.FindAddon("sounds")));
             Assert.False(File.Exists(Path.Combine(e.Dir, "Sound\\Extra\\Hello.txt")));
             Assert.True(File.Exists(Path.Combine(e.Dir, "Sound\\Extra\\mine.txt")));
-            Put(e.Dir, "Textures\\Earth\\Surf.dds", new byte[46]);
+            Help.Put(e.Dir, "Textures\\Earth\\Surf.dds", new byte[46]);
             Assert.Equal(0L, Help.Call(e, "RemoveAddon", m, m.FindAddon("hires")));
             Assert.True(File.Exists(Path.Combine(e.Dir, "Textures\\Earth\\Surf.dds")));
         }
@@ -135,7 +128,7 @@ namespace Installer.Tests
         {
             Engine e = new Engine { Dir = Help.Temp() };
             Assert.Null(e.LastSummary());
-            Put(e.Dir, "OMP-Installer\\" + Engine.SummaryFile, System.Text.Encoding.UTF8.GetBytes("Installed\r\n\r\n" + Engine.FullListHeader + "\r\n  new  a.txt\r\n"));
+            Help.Put(e.Dir, "OMP-Installer\\" + Engine.SummaryFile, System.Text.Encoding.UTF8.GetBytes("Installed\r\n\r\n" + Engine.FullListHeader + "\r\n  new  a.txt\r\n"));
             Assert.Equal("Installed", e.LastSummary());
 
             Assert.Equal("1 KB", Engine.SizeText(0));
