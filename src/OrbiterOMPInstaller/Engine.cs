@@ -1102,7 +1102,8 @@ namespace OrbiterOMPInstaller
                         int i = Interlocked.Increment(ref next);
                         if (i >= need.Count) return;
                         Entry e = need[i];
-                        string err = null;
+                        // A cancel before the first try leaves this text, so the file is not recorded.
+                        string err = "cancelled";
                         for (int attempt = 1; attempt <= Tries && !Cancel; attempt++)
                         {
                             while (Paused && !Cancel) Thread.Sleep(200);

@@ -159,8 +159,9 @@ namespace OrbiterOMPInstaller
             int shortcuts = RemoveShortcuts(dir);
             RemoveAppsEntry(dir);
             int leftover = 0;
-            // Only files count; empty folders left behind go with the recursive delete.
-            try { leftover = Directory.GetFiles(dir, "*", SearchOption.AllDirectories).Length; } catch { }
+            // Only files count; empty folders left behind go with the recursive delete. A folder
+            // that can't be listed may hold the user's files, so it is not deleted then.
+            try { leftover = Directory.GetFiles(dir, "*", SearchOption.AllDirectories).Length; } catch { leftover = -1; }
             bool folderRemoved = false;
             if (leftover == 0)
             {

@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using OrbiterOMPInstaller;
@@ -65,6 +67,16 @@ namespace Installer.Tests
             Assert.False(Directory.Exists(meta));
             Assert.True(File.Exists(Path.Combine(dir, "mine.txt")));
             Assert.Null(Registry.CurrentUser.OpenSubKey(Engine.UninstallKey(dir)));
+
+            // a folder too deep to list: the user's files can't be counted, so the folder stays
+            dir = Help.Temp();
+            File.WriteAllText(Path.Combine(dir, "mine.txt"), "the user's own");
+            Directory.CreateDirectory(Path.Combine(dir, "OMP-Installer"));
+            File.WriteAllText(Path.Combine(dir, "OMP-Installer", "installed.txt"), "version\tv1\r\n");
+            string deep = string.Join("/", Enumerable.Repeat(new string('x', 250), 17));
+            Process.Start(new ProcessStartInfo("mkdir", "-p " + deep) { WorkingDirectory = dir, UseShellExecute = false }).WaitForExit();
+            using (Help.Answer(DialogResult.Yes)) rc = Help.Main("/uninstall", dir);
+            Assert.True(File.Exists(Path.Combine(dir, "mine.txt")));
 
             // no installation here: nothing is done, and a stale Apps entry is cleared all the same
             string empty = Help.Temp();
