@@ -68,11 +68,9 @@ namespace Installer.Tests
             Assert.True(File.Exists(Path.Combine(dir, "mine.txt")));
             Assert.Null(Registry.CurrentUser.OpenSubKey(Engine.UninstallKey(dir)));
 
-            // a folder too deep to list: the user's files can't be counted, so the folder stays
-            dir = Help.Temp();
-            File.WriteAllText(Path.Combine(dir, "mine.txt"), "the user's own");
-            Directory.CreateDirectory(Path.Combine(dir, "OMP-Installer"));
-            File.WriteAllText(Path.Combine(dir, "OMP-Installer", "installed.txt"), "version\tv1\r\n");
+            // the same folder again, with a tree too deep to list: the user's files can't be counted, so the folder stays
+            Directory.CreateDirectory(meta);
+            File.WriteAllText(Path.Combine(meta, "installed.txt"), "version\tv1\r\n");
             string deep = string.Join("/", Enumerable.Repeat(new string('x', 250), 17));
             Process.Start(new ProcessStartInfo("mkdir", "-p " + deep) { WorkingDirectory = dir, UseShellExecute = false }).WaitForExit();
             using (Help.Answer(DialogResult.Yes)) rc = Help.Main("/uninstall", dir);
