@@ -491,7 +491,7 @@ namespace OrbiterOMPInstaller
                 changes.Add(new Change { Path = e.Path, Size = newData.Length, Existed = existed, Settings = true });
                 List<string> names = new List<string>();
                 foreach (CfgPatch p in ps) names.Add(p.Key + " = " + p.Value);
-                Log("" + e.Path + ": add-on settings applied (" + string.Join(", ", names.ToArray()) + ").");
+                Log(e.Path + ": add-on settings applied (" + string.Join(", ", names.ToArray()) + ").");
             }
             fi.Refresh();
             Known k = new Known(); k.Size = fi.Length; k.Ticks = fi.LastWriteTimeUtc.Ticks; k.Sha = sha;
@@ -551,7 +551,7 @@ namespace OrbiterOMPInstaller
         void ReportTooLong()
         {
             if (TooLong.Count == 0) return;
-            Log("" + TooLong.Count + (TooLong.Count == 1 ? " file was" : " files were") +
+            Log(TooLong.Count + (TooLong.Count == 1 ? " file was" : " files were") +
                 " left out: the full path in this folder (" + Dir.Length + " characters) would be longer than Windows allows (259 characters), so Orbiter could not open " +
                 (TooLong.Count == 1 ? "it" : "them") + " either. To get " + (TooLong.Count == 1 ? "it" : "them") + ", install Orbiter OMP in a folder with a shorter path, for example C:\\Orbiter OMP.");
             for (int i = 0; i < TooLong.Count && i < 10; i++) Log("  left out (path too long): " + TooLong[i]);
@@ -685,7 +685,7 @@ namespace OrbiterOMPInstaller
         public static string Gb(long bytes)
         {
             // Example: 536,870,912 bytes gives "512.0 MB"; from 1,073,741,824 bytes on, "1.00 GB".
-            if (bytes < (long)1024 * 1024 * 1024) return (bytes / 1024.0 / 1024.0).ToString("0.0") + " MB";
+            if (bytes < 1024 * 1024 * 1024) return (bytes / 1024.0 / 1024.0).ToString("0.0") + " MB";
             return (bytes / 1024.0 / 1024.0 / 1024.0).ToString("0.00") + " GB";
         }
 
@@ -1026,7 +1026,7 @@ namespace OrbiterOMPInstaller
             }
             if (belowRes > 0) Log("Low-resolution textures for add-ons you did not select: " + belowRes + " files - " + belowResDone + " up to date, " + belowResNeed + " to download" + (keepHigh > 0 ? ", " + keepHigh + " high-resolution files you kept left as they are" : "") + ".");
             if (Repair) Log("Verify / Repair: " + (alreadyOk + belowResDone) + " files are correct, " + existed.Count + (existed.Count == 1 ? " file is" : " files are") + " damaged or changed and will be downloaded again, " + (need.Count - existed.Count) + " missing.");
-            Log("" + alreadyOk + " files already up to date, " + keptOwn + " of your own settings files kept, " + (skippedDefault > 0 ? "" + skippedDefault + " files of add-ons you did not select left out, " : "") + need.Count + " to download (" + (bytesNeed / 1048576.0).ToString("0.0") + " MB).");
+            Log(alreadyOk + " files already up to date, " + keptOwn + " of your own settings files kept, " + (skippedDefault > 0 ? skippedDefault + " files of add-ons you did not select left out, " : "") + need.Count + " to download (" + (bytesNeed / 1048576.0).ToString("0.0") + " MB).");
 
             // The plan is built only when something is to be downloaded. The dialog is shown only
             // when one add-on or the low-resolution share reaches LargeAddon.
@@ -1147,7 +1147,7 @@ namespace OrbiterOMPInstaller
                 if (Cancel) throw new OperationCanceledException();
                 if (errors.Count > 0)
                 {
-                    Log("" + errors.Count + " file(s) could not be downloaded:");
+                    Log(errors.Count + " file(s) could not be downloaded:");
                     for (int i = 0; i < errors.Count && i < 10; i++) Log("  " + errors[i]);
                     Log("Run Install / Update again to finish; files already downloaded are kept and partly downloaded files continue where they stopped.");
                     ReportTooLong();
@@ -1395,7 +1395,7 @@ namespace OrbiterOMPInstaller
                         long left = have;
                         while (left > 0)
                         {
-                            int n, want = (int)Math.Min((long)buf.Length, left);
+                            int n, want = (int)Math.Min(buf.Length, left);
                             if ((n = fs.Read(buf, 0, want)) <= 0) throw new IOException("could not read the partly downloaded file");
                             if (Cancel) throw new OperationCanceledException();
                             sha.TransformBlock(buf, 0, n, null, 0);
@@ -1592,7 +1592,7 @@ namespace OrbiterOMPInstaller
                     k.SetValue("Comments", "Orbiter Space Flight Simulator with the OMP multiplayer client");
                     k.SetValue("InstallDate", DateTime.Now.ToString("yyyyMMdd"));
                     // EstimatedSize is in KB as a DWORD, capped at int.MaxValue.
-                    k.SetValue("EstimatedSize", (int)Math.Min((long)int.MaxValue, size / 1024), Microsoft.Win32.RegistryValueKind.DWord);
+                    k.SetValue("EstimatedSize", (int)Math.Min(int.MaxValue, size / 1024), Microsoft.Win32.RegistryValueKind.DWord);
                     k.SetValue("NoModify", 1, Microsoft.Win32.RegistryValueKind.DWord);
                     k.SetValue("NoRepair", 1, Microsoft.Win32.RegistryValueKind.DWord);
                 }
