@@ -538,11 +538,11 @@ namespace OrbiterOMPInstaller
         {
             // resume only while the file on the server has not changed: name the
             // partial file after the announced SHA-256
-            string sha = full + "." + e.Sha.Substring(0, 16) + ".omp-part";
-            if (sha.Length <= MaxFullPath && Path.GetDirectoryName(sha).Length <= MaxDirPath) return sha;
+            string part = full + "." + e.Sha.Substring(0, 16) + ".omp-part";
+            if (part.Length <= MaxFullPath && Path.GetDirectoryName(part).Length <= MaxDirPath) return part;
             // the name is too long: keep the partial file elsewhere, named by a hash of its path
             string h;
-            using (SHA256 sha2 = SHA256.Create()) h = Hex(sha2.ComputeHash(Encoding.UTF8.GetBytes(e.Path.ToLowerInvariant()))).Substring(0, 8);
+            using (SHA256 sha = SHA256.Create()) h = Hex(sha.ComputeHash(Encoding.UTF8.GetBytes(e.Path.ToLowerInvariant()))).Substring(0, 8);
             // The fallback name combines 16 hex digits of the file hash with 8 of the lower-cased
             // path's hash, so paths differing only in case share one part file.
             return Path.Combine(Path.Combine(MetaDir, "parts"), e.Sha.Substring(0, 16) + "-" + h + ".omp-part");
@@ -900,9 +900,9 @@ namespace OrbiterOMPInstaller
                 if (!choice.ContainsKey(a.Id)) choice[a.Id] = a.Default;
             if (m.Addons.Count > 0)
             {
-                List<string> word = new List<string>();
-                foreach (Addon a in m.Addons) word.Add(a.Name + " (" + Gb(a.Size) + ")" + (choice[a.Id] ? " - selected" : " - not selected"));
-                Log("Optional add-ons: " + string.Join("; ", word.ToArray()));
+                List<string> items = new List<string>();
+                foreach (Addon a in m.Addons) items.Add(a.Name + " (" + Gb(a.Size) + ")" + (choice[a.Id] ? " - selected" : " - not selected"));
+                Log("Optional add-ons: " + string.Join("; ", items.ToArray()));
             }
             foreach (string id in RemoveIds)
             {
@@ -987,13 +987,13 @@ namespace OrbiterOMPInstaller
                 }
                 need.Add(e); bytesNeed += e.Size;
             }
-            int belowRes = 0, belowResDone = 0, keepHigh = 0, belowResNeed = 0;        // low-resolution files only appear with an add-on that is not selected
+            int lowRes = 0, lowResDone = 0, keepHigh = 0, lowResNeed = 0;        // low-resolution files only appear with an add-on that is not selected
             foreach (BaseFile bf in m.Bases)
             {
                 // Low-resolution copies are placed only for add-ons that are not ticked.
                 if (choice[bf.Addon.Id]) continue;
                 if (Cancel) throw new OperationCanceledException();
-                belowRes++;
+                lowRes++;
                 Entry low = new Entry();
                 low.Path = bf.Dest; low.Sha = bf.StoreEntry.Sha; low.Size = bf.StoreEntry.Size; low.Src = bf.StoreEntry.Path; low.LowRes = true;
                 if (!PathFits(low.Path)) { TooLong.Add(low.Path); continue; }
@@ -1017,15 +1017,15 @@ namespace OrbiterOMPInstaller
                             sha = HashFile(fi.FullName);
                         Known nk = new Known(); nk.Size = fi.Length; nk.Ticks = fi.LastWriteTimeUtc.Ticks; nk.Sha = sha;
                         newState[low.Path] = nk;
-                        if (sha.Equals(low.Sha, StringComparison.OrdinalIgnoreCase)) { belowResDone++; continue; }
+                        if (sha.Equals(low.Sha, StringComparison.OrdinalIgnoreCase)) { lowResDone++; continue; }
                         if (bf.Hi != null && sha.Equals(bf.Hi.Sha, StringComparison.OrdinalIgnoreCase)) { keepHigh++; continue; }
                     }
                     existed.Add(low.Path);
                 }
-                need.Add(low); bytesNeed += low.Size; belowResNeed++;
+                need.Add(low); bytesNeed += low.Size; lowResNeed++;
             }
-            if (belowRes > 0) Log("Low-resolution textures for add-ons you did not select: " + belowRes + " files - " + belowResDone + " up to date, " + belowResNeed + " to download" + (keepHigh > 0 ? ", " + keepHigh + " high-resolution files you kept left as they are" : "") + ".");
-            if (Repair) Log("Verify / Repair: " + (alreadyOk + belowResDone) + " files are correct, " + existed.Count + (existed.Count == 1 ? " file is" : " files are") + " damaged or changed and will be downloaded again, " + (need.Count - existed.Count) + " missing.");
+            if (lowRes > 0) Log("Low-resolution textures for add-ons you did not select: " + lowRes + " files - " + lowResDone + " up to date, " + lowResNeed + " to download" + (keepHigh > 0 ? ", " + keepHigh + " high-resolution files you kept left as they are" : "") + ".");
+            if (Repair) Log("Verify / Repair: " + (alreadyOk + lowResDone) + " files are correct, " + existed.Count + (existed.Count == 1 ? " file is" : " files are") + " damaged or changed and will be downloaded again, " + (need.Count - existed.Count) + " missing.");
             Log(alreadyOk + " files already up to date, " + keptOwn + " of your own settings files kept, " + (skippedDefault > 0 ? skippedDefault + " files of add-ons you did not select left out, " : "") + need.Count + " to download (" + (bytesNeed / 1048576.0).ToString("0.0") + " MB).");
 
             // The plan is built only when something is to be downloaded. The dialog is shown only
@@ -1372,7 +1372,7 @@ namespace OrbiterOMPInstaller
         {
             string full = Path.Combine(Dir, e.Path);
             string part = PartPath(full, e);
-            long posL = 0;
+            long pos = 0;
             bool bad = false;
             try
             {
@@ -1400,36 +1400,36 @@ namespace OrbiterOMPInstaller
                             if (Cancel) throw new OperationCanceledException();
                             sha.TransformBlock(buf, 0, n, null, 0);
                             left -= n;
-                            posL += n;
+                            pos += n;
                             // The resumed bytes count as progress now. The catch block subtracts
-                            // posL again so the next attempt does not count them twice.
+                            // pos again so the next attempt does not count them twice.
                             Interlocked.Add(ref BytesDone, n);
                         }
                     }
-                    if (posL < e.Size)
+                    if (pos < e.Size)
                     {
                         HttpWebRequest req = Request(url);
-                        if (posL > 0) req.AddRange(posL);
+                        if (pos > 0) req.AddRange(pos);
                         using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
                         using (Stream s = resp.GetResponseStream())
                         {
                             // A resume is accepted only as a 206 whose Content-Range starts at
-                            // exactly posL. Any other answer is the full file and overwrites the
+                            // exactly pos. Any other answer is the full file and overwrites the
                             // part from byte 0.
-                            bool resumed = posL > 0 && resp.StatusCode == HttpStatusCode.PartialContent &&
-                                           (resp.Headers["Content-Range"] ?? "").StartsWith("bytes " + posL + "-", StringComparison.Ordinal);
-                            if (posL > 0 && !resumed)
+                            bool resumed = pos > 0 && resp.StatusCode == HttpStatusCode.PartialContent &&
+                                           (resp.Headers["Content-Range"] ?? "").StartsWith("bytes " + pos + "-", StringComparison.Ordinal);
+                            if (pos > 0 && !resumed)
                             {
                                 // server ignored the range: count the partial data out and start over
-                                Interlocked.Add(ref BytesDone, -posL); posL = 0;
+                                Interlocked.Add(ref BytesDone, -pos); pos = 0;
                                 fs.SetLength(0); sha.Initialize();
                             }
                             else if (resumed && e.Size >= 64L * 1048576)
                             {
-                                try { lock (this) Log("Continuing " + e.Path + " from " + (posL / 1048576.0).ToString("0") + " MB"); }
+                                try { lock (this) Log("Continuing " + e.Path + " from " + (pos / 1048576.0).ToString("0") + " MB"); }
                                 catch { }
                             }
-                            fs.Seek(posL, SeekOrigin.Begin);
+                            fs.Seek(pos, SeekOrigin.Begin);
                             int n;
                             while (true)
                             {
@@ -1440,10 +1440,10 @@ namespace OrbiterOMPInstaller
                                 if (Cancel) throw new OperationCanceledException();
                                 // The server sending more bytes than the list announces marks the
                                 // part as bad, so it is deleted instead of resumed.
-                                if (posL + n > e.Size) { bad = true; throw new IOException("file is larger than expected"); }
+                                if (pos + n > e.Size) { bad = true; throw new IOException("file is larger than expected"); }
                                 sha.TransformBlock(buf, 0, n, null, 0);
                                 fs.Write(buf, 0, n);
-                                posL += n;
+                                pos += n;
                                 Interlocked.Add(ref BytesDone, n);
                                 Throttle(n);
                             }
@@ -1452,9 +1452,9 @@ namespace OrbiterOMPInstaller
                     sha.TransformFinalBlock(buf, 0, 0);
                     string got = Hex(sha.Hash);
                     // A short transfer keeps the part file (bad stays false), so the next attempt
-                    // continues from posL.
-                    if (posL != e.Size)
-                        throw new IOException("the connection ended early (" + (posL / 1048576.0).ToString("0") + " of " + (e.Size / 1048576.0).ToString("0") +
+                    // continues from pos.
+                    if (pos != e.Size)
+                        throw new IOException("the connection ended early (" + (pos / 1048576.0).ToString("0") + " of " + (e.Size / 1048576.0).ToString("0") +
                                               " MB); it will continue from there");
                     // A wrong hash on a complete file deletes the part, because resuming would
                     // only reproduce the same bytes.
@@ -1468,7 +1468,7 @@ namespace OrbiterOMPInstaller
             }
             catch (Exception ex)
             {
-                Interlocked.Add(ref BytesDone, -posL);
+                Interlocked.Add(ref BytesDone, -pos);
                 if (ex is PausedException) return PausedMark;     // not an error: the scheduler waits and retries without counting the attempt
                 WebException wex = ex as WebException;
                 HttpWebResponse resp = wex != null ? wex.Response as HttpWebResponse : null;
