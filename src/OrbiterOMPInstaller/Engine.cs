@@ -801,7 +801,7 @@ namespace OrbiterOMPInstaller
             int i = 0; double total = 0;
             while (i < need.Count || act.Count > 0)
             {
-                while (i < need.Count && act.Count < 4) act.Add(need[i++].Size + 20000);
+                while (i < need.Count && act.Count < Threads) act.Add(need[i++].Size + 20000);
                 double rate = Math.Min(perStream, speed / act.Count);
                 double min = double.MaxValue;
                 foreach (double a in act) if (a < min) min = a;
@@ -810,7 +810,7 @@ namespace OrbiterOMPInstaller
                 // The list is walked backwards so removals do not skip entries; leftovers of 0.5
                 // byte or less count as finished and absorb rounding.
                 for (int k = act.Count - 1; k >= 0; k--) { act[k] -= min; if (act[k] <= 0.5) act.RemoveAt(k); }
-                while (i < need.Count && act.Count < 4) act.Add(need[i++].Size + 20000);
+                while (i < need.Count && act.Count < Threads) act.Add(need[i++].Size + 20000);
             }
             return TimeSpan.FromSeconds(total);
         }
@@ -1537,7 +1537,7 @@ namespace OrbiterOMPInstaller
 
         public static string StartMenuDir
         {
-            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Orbiter OMP"); }
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), StartMenuFolder); }
         }
 
         string CopyExe { get { return Path.Combine(MetaDir, InstallerFile); } }
