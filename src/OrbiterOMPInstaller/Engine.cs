@@ -1283,8 +1283,7 @@ namespace OrbiterOMPInstaller
             try
             {
                 // save the full list as well, so the user can see exactly what was downloaded
-                string fullList = new StringBuilder(SummaryText).Append("\r\n\r\n").Append(FullListHeader).Append("\r\n")
-                    .ToString();
+                string fullList = SummaryText + "\r\n\r\n" + FullListHeader + "\r\n";
                 List<Change> sortedChanges = new List<Change>(changes);
                 sortedChanges.Sort(delegate (Change x, Change y) { return string.Compare(x.Path, y.Path, StringComparison.OrdinalIgnoreCase); });
                 foreach (Change c in sortedChanges)
@@ -1612,8 +1611,6 @@ namespace OrbiterOMPInstaller
                 sct.InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { target });
                 sct.InvokeMember("Arguments", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { args });
                 sct.InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { workDir });
-                sct.InvokeMember("IconLocation", System.Reflection.BindingFlags.SetProperty, null, sc,
-                                 new object[] { target + ",0" });
                 sct.InvokeMember("Description", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { description });
                 // targets that are not programs (such as folders) get Orbiter's icon
                 sct.InvokeMember("IconLocation", System.Reflection.BindingFlags.SetProperty, null, sc,
