@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using OrbiterOMPInstaller;
 using Xunit;
 
@@ -24,9 +23,8 @@ namespace Installer.Tests
                 new Random(7).NextBytes(data);
                 Help.Put(Path.Combine(Help.Root, "stubs", "data", "files"), "Scratch\\big.bin", data);
             }
-            using (SHA256 sha = SHA256.Create())
-                // fetched from Src; a Path without a folder keeps the part's name free of '\\', which Linux doesn't take as a separator
-                return new Entry { Path = "big.bin", Src = "Scratch\\big.bin", Size = data.Length, Sha = BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "") };
+            // fetched from Src; a Path without a folder keeps the part's name free of '\\', which Linux doesn't take as a separator
+            return new Entry { Path = "big.bin", Src = "Scratch\\big.bin", Size = data.Length, Sha = Engine.HashFile(Path.Combine(Help.Root, "stubs", "data", "files", "Scratch", "big.bin")) };
         }
 
         static string Down(Engine e, Entry big) { return (string)Help.Call(e, "DownloadOne", big); }
